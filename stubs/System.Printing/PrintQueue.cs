@@ -18,7 +18,7 @@ namespace System.Printing
 
         public string Name { get; }
 
-        public bool HasPaperProblem => HasReason("media-empty") || HasReason("media-jam") || HasReason("media-needed");
+        public bool HasPaperProblem => IsOutOfPaper || IsPaperJammed || HasReason("media-needed");
         public bool IsInError => reasons.Any(r => r.EndsWith("-error"));
         public bool IsNotAvailable => state == "5" || accepting == "false";
         public bool IsOffline => HasReason("offline");
