@@ -38,7 +38,7 @@ namespace Example
                 case "status":
                     return Printing.external_getJobStatus(args[1], int.Parse(args[2]));
                 case "cancel":
-                    return Printing.external_cancelPrintJob(args[1], args[2], args[2]);
+                    return Printing.external_cancelPrintJob(args[1], args[2], args[3]);
                 case "verify":
                     return Printing.external_verifyPrinterStatus(args[1], args[2]);
                 case "clean":

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // Some tests stop the PenseePrinter queue: none may run beside another.
@@ -61,6 +62,17 @@ namespace DotNetPrinting.Tests
             string name = StoreImage(Client, 2, 200, 300);
             Assert.Equal("success", Printing.external_printAttachment(Printer, Client, name, 1, false, false, Base64(name)));
             WaitForNewPdf(pdfs);
+            // First pages asked for while later pages' threads start each print their own image.
+            string[] firstPages = Enumerable.Range(10, 6).Select(page => StoreImage(Client, page, 10, 10)).ToArray();
+            Parallel.ForEach(firstPages, first =>
+            {
+                Printing.external_printAttachment(Printer, Client, name, 1, false, false, "x");
+                Printing.external_printAttachment(Printer, Client, first, 1, false, true, "x");
+            });
+            string log = ReadLog();
+            foreach (string first in firstPages)
+                Assert.Equal(Regex.Match(log, @"\[(\d+)\] INFO .* imageName: " + Regex.Escape(first) + " ").Groups[1].Value,
+                    Regex.Match(log, @"\[(\d+)\] INFO .*Current Info imageName: .*" + Regex.Escape(first)).Groups[1].Value);
         }
 
         [Fact]
@@ -100,7 +112,7 @@ namespace DotNetPrinting.Tests
         }
 
         [Fact]
-        public void CancelTakesTheClientsLastQueuedJob()
+        public void CancelTakesEveryQueuedJobOfTheClient()
         {
             using (StoppedQueue())
             {
@@ -111,7 +123,7 @@ namespace DotNetPrinting.Tests
                 Assert.Equal("success", Printing.external_cancelPrintJob(Printer, Client, Client));
                 int[] queued = QueuedJobIds();
                 Assert.DoesNotContain(last, queued);
-                Assert.Contains(first, queued);
+                Assert.DoesNotContain(first, queued);
                 Assert.Contains(other, queued);
             }
         }

@@ -56,7 +56,7 @@ namespace DotNetPrinting
         public static Type Type_log4net_ILog = null;
         public static Type Type_log4net_Config_XmlConfigurator = null;
 
-        static Mutex mtx = new Mutex();
+        static Semaphore mtx = new Semaphore(1, 1);
 
         public static string initDLL(string givenPath)
         {
@@ -238,7 +238,7 @@ namespace DotNetPrinting
             mtx.WaitOne();
             // setting current printer config settings based on current print request
             NetPrintingQueueManager.setDocumentSettings(docData);
-            mtx.ReleaseMutex();
+            // released by print once it has taken these settings, so no other request's settings come in between
 
             if (printImage.isFirstPage)
             {
@@ -248,7 +248,7 @@ namespace DotNetPrinting
             else
             {
                 getInfoLog("\t It's not a First page, so processing request Asynchronously using Thread.");
-                Thread printingThread = new Thread(() => print(printImage));
+                Thread printingThread = new Thread(() => { try { print(printImage); } catch (InvalidPrinterException) { } });
                 printingThread.Start();
 
                 before = GC.GetTotalMemory(false);
@@ -263,11 +263,11 @@ namespace DotNetPrinting
             getInfoLog("[Entry] print method ");
             NetPrintingDocumentSettings docData = new NetPrintingDocumentSettings();
             PrintDocument pd = new PrintDocument();
-            mtx.WaitOne();
+            // printAttachment took the lock when it queued this request's settings
             // setting nextprinter config settings based on next print request
             docData = NetPrintingQueueManager.getDocumentSettings();
             pd = docData.mPDoc;
-            mtx.ReleaseMutex();
+            mtx.Release();
 
             string printStatus = "success";
             string idaddress = printImage.ipAddress;
@@ -389,6 +389,7 @@ namespace DotNetPrinting
                 getInfoLog("\t After Scaling Height to A4 Size Printable Size : pgWidth is : " + pgWidth + " pgHeight : " + pgHeight + " and X : "+ x + " and Y: "+ y);
 
                 e.Graphics.DrawImage(image, x, y, pgWidth, pgHeight);
+                image.Dispose();
                 
                 // *** Logic to set image size ends
             }
@@ -491,13 +492,13 @@ namespace DotNetPrinting
                         // same test client can print several packet log report so need to be delete all of them
                         theJob = j;
                         getInfoLog("\t Name: " + j.Name + " / JobName : " +j.JobName + " / Job Identifier is : " + j.JobIdentifier + " / Job Submitter is : " + j.Submitter);
+                        j.Cancel();
                     }
                 }
                 if (theJob != null)
                 {
                     String objectName = theJob.Name;
                     getInfoLog("\t@Cancel PrintJob. Name: " + theJob.Name + " / JobName : " +theJob.JobName + " / Job Identifier : " + theJob.JobIdentifier + " / Job Submitter: " + theJob.Submitter);
-                    theJob.Cancel();
 
                     Thread printingThread = new Thread(() => cancelPrintJobThreadMethod(printerName, ipAddress, objectName));
                     printingThread.Start();
