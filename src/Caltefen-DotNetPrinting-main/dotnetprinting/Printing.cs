@@ -6,7 +6,6 @@ using System.IO;
 using System.Drawing;
 using System.Threading;
 using System.Drawing.Printing;
-using System.Diagnostics;
 using System.Printing;
 
 namespace DotNetPrinting
@@ -164,11 +163,6 @@ namespace DotNetPrinting
 
         public static string printAttachment(string printerName, string ipAddress, string imageName, short numberOfCopies, bool color, bool isFirstPage, string image)
         {
-            long before = GC.GetTotalMemory(false);
-            Thread currentThread = Thread.CurrentThread;
-            Process currentProcess = Process.GetCurrentProcess();
-            long memory2 = currentProcess.WorkingSet64;
-
             PrintImage printImage = new PrintImage();
             printImage.printerName = printerName;
             printImage.ipAddress = ipAddress;
@@ -251,8 +245,6 @@ namespace DotNetPrinting
                 Thread printingThread = new Thread(() => { try { print(printImage); } catch (InvalidPrinterException) { } });
                 printingThread.Start();
 
-                before = GC.GetTotalMemory(false);
-
                 getInfoLog("[Exit] printAttachment method");
                 return "success";
             }
@@ -273,13 +265,6 @@ namespace DotNetPrinting
             string idaddress = printImage.ipAddress;
             try
             {
-                string printerName = printImage.printerName;
-
-                long before = GC.GetTotalMemory(false);
-                Thread currentThread = Thread.CurrentThread;
-                Process currentProcess = Process.GetCurrentProcess();
-                long memory2 = currentProcess.WorkingSet64;
-
                 pd.Print();
                 getInfoLog("\t After Print Method Invocation..");
                 pd.Dispose();
@@ -298,10 +283,6 @@ namespace DotNetPrinting
                     getInfoLog("\t It's not a First page, so jobID is not returned.");
                     printStatus = "success";
                 }
-                before = GC.GetTotalMemory(false);
-                currentThread = Thread.CurrentThread;
-                currentProcess = Process.GetCurrentProcess();
-                memory2 = currentProcess.WorkingSet64;
             }
             catch (FileNotFoundException fe)
             {
