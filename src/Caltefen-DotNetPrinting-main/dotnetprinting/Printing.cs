@@ -253,12 +253,10 @@ namespace DotNetPrinting
         public static string print(PrintImage printImage)
         {
             getInfoLog("[Entry] print method ");
-            NetPrintingDocumentSettings docData = new NetPrintingDocumentSettings();
-            PrintDocument pd = new PrintDocument();
             // printAttachment took the lock when it queued this request's settings
             // setting nextprinter config settings based on next print request
-            docData = NetPrintingQueueManager.getDocumentSettings();
-            pd = docData.mPDoc;
+            NetPrintingDocumentSettings docData = NetPrintingQueueManager.getDocumentSettings();
+            PrintDocument pd = docData.mPDoc;
             mtx.Release();
 
             string printStatus = "success";
