@@ -317,9 +317,9 @@ namespace DotNetPrinting
                 // Logging Image Size
 
                 getInfoLog("@\tCurrent Info imageName: " + docData.mPDoc.PrinterSettings.PrintFileName);
-                getInfoLog("@\tCurrent Info Image [width:" + image.Width + "] [height: " + image.Height + "] ratio: " + (((double)image.Height) / ((double)image.Width)) );
-                getInfoLog("@\tCurrent Info MarginBounds [width:" + e.MarginBounds.Width + "] [height: " + e.MarginBounds.Height + "] ratio: " + (((double)e.MarginBounds.Height) / ((double)e.MarginBounds.Width)) );
-                getInfoLog("@\tCurrent Info PageBounds [width:" + e.PageBounds.Width + "] [height: " + e.PageBounds.Height + "] ratio: " + (((double)e.PageBounds.Height) / ((double)e.PageBounds.Width)) );
+                getInfoLog("@\tCurrent Info Image [width:" + image.Width + "] [height: " + image.Height + "] ratio: " + ((double)image.Height / image.Width) );
+                getInfoLog("@\tCurrent Info MarginBounds [width:" + e.MarginBounds.Width + "] [height: " + e.MarginBounds.Height + "] ratio: " + ((double)e.MarginBounds.Height / e.MarginBounds.Width) );
+                getInfoLog("@\tCurrent Info PageBounds [width:" + e.PageBounds.Width + "] [height: " + e.PageBounds.Height + "] ratio: " + ((double)e.PageBounds.Height / e.PageBounds.Width) );
 
                 getInfoLog("\t printer name of PageSetting object : " + docData.mPgSet.PrinterSettings.PrinterName);
 
@@ -339,8 +339,8 @@ namespace DotNetPrinting
                 // Printing Images and ‘Fitting’ Them to the Desired Print Area
 
                 float maxWidth = docData.mPgSet.PrintableArea.Width, maxHeight = docData.mPgSet.PrintableArea.Height; 
-                float imageAspectRatio = (((float)(image.Height)) / ((float)(image.Width)));
-                float paperAspectRatio = (((float)(image.Width)) / ((float)(image.Height)));
+                float imageAspectRatio = (float)image.Height / image.Width;
+                float paperAspectRatio = (float)image.Width / image.Height;
                 int x = 0, y = 0;
                 try
                 {
