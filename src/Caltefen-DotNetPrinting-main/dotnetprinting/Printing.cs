@@ -260,7 +260,7 @@ namespace DotNetPrinting
             mtx.Release();
 
             string printStatus = "success";
-            string idaddress = printImage.ipAddress;
+            string ipAddress = printImage.ipAddress;
             try
             {
                 pd.Print();
@@ -285,20 +285,20 @@ namespace DotNetPrinting
             catch (FileNotFoundException fe)
             {
                 printStatus = "File Not Found";
-                getErrorLog("\t Image not found in C:\\NetPrinting folder while serving pensee/api/printAttachment API invoked by pensee device : " + idaddress + " and Exception is : " + fe);
+                getErrorLog("\t Image not found in C:\\NetPrinting folder while serving pensee/api/printAttachment API invoked by pensee device : " + ipAddress + " and Exception is : " + fe);
 
             }
             catch (InvalidPrinterException pe)
             {
                 printStatus = "Invalid Printer Name";
-                getErrorLog("\t Invalid printer name : " + printImage.printerName + " while serving pensee/api/printAttachment API invoked by pensee device : " + idaddress + " and Exception is : " + pe);
+                getErrorLog("\t Invalid printer name : " + printImage.printerName + " while serving pensee/api/printAttachment API invoked by pensee device : " + ipAddress + " and Exception is : " + pe);
 
                 throw pe;
             }
             catch (Exception e)
             {
                 printStatus = "Generic Exception";
-                getErrorLog("\t Generic exception in c# dll while serving pensee/api/printAttachment API invoked by pensee device : " +  idaddress + " and Exception is : " + e);
+                getErrorLog("\t Generic exception in c# dll while serving pensee/api/printAttachment API invoked by pensee device : " +  ipAddress + " and Exception is : " + e);
                 getInfoLog("\t Generic exception : printImage.imageName: " + printImage.imageName + "mPDoc FileName: " + pd.PrinterSettings.PrintFileName);
             }
             getInfoLog("[Exit] print method with printStatus : " + printStatus);
@@ -340,7 +340,7 @@ namespace DotNetPrinting
 
                 float maxWidth = docData.mPgSet.PrintableArea.Width, maxHeight = docData.mPgSet.PrintableArea.Height; 
                 float imageAspectRatio = (float)image.Height / image.Width;
-                float paperAspectRatio = (float)image.Width / image.Height;
+                float inverseImageAspectRatio = (float)image.Width / image.Height;
                 int x = 0, y = 0;
                 try
                 {
@@ -356,7 +356,7 @@ namespace DotNetPrinting
                     {
                         //tall image
                         getInfoLog("@\tBelow aspect ratio of image : " + imageAspectRatio);
-                        pgWidth = (int)(paperAspectRatio * (pgHeight));
+                        pgWidth = (int)(inverseImageAspectRatio * (pgHeight));
                         pgHeight = (int)maxHeight;
                         x = (int)((maxWidth - pgWidth) / 2);
                     }
