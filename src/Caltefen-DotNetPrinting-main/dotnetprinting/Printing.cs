@@ -92,12 +92,12 @@ namespace DotNetPrinting
 
             object[] comObject_GetLogger_Options = { MethodBase.GetCurrentMethod().DeclaringType };
 
-            object DebugMethodInfoobj = _method.Invoke(_method, comObject_GetLogger_Options);
+            object logger = _method.Invoke(_method, comObject_GetLogger_Options);
 
-            MethodInfo DebugMethodInfo = Type_log4net_ILog.GetMethod("Debug", new Type[] { typeof(object) });
+            MethodInfo logMethod = Type_log4net_ILog.GetMethod("Debug", new Type[] { typeof(object) });
 
             object[] comObject_log_Options = { message };
-            DebugMethodInfo.Invoke(DebugMethodInfoobj, comObject_log_Options);
+            logMethod.Invoke(logger, comObject_log_Options);
         }
 
         public static void getInfoLog(string message)
@@ -106,12 +106,12 @@ namespace DotNetPrinting
 
             object[] comObject_GetLogger_Options = { MethodBase.GetCurrentMethod().DeclaringType };
 
-            object DebugMethodInfoobj = _method.Invoke(_method, comObject_GetLogger_Options);
+            object logger = _method.Invoke(_method, comObject_GetLogger_Options);
 
-            MethodInfo DebugMethodInfo = Type_log4net_ILog.GetMethod("Info", new Type[] { typeof(object) });
+            MethodInfo logMethod = Type_log4net_ILog.GetMethod("Info", new Type[] { typeof(object) });
 
             object[] comObject_log_Options = { message };
-            DebugMethodInfo.Invoke(DebugMethodInfoobj, comObject_log_Options);
+            logMethod.Invoke(logger, comObject_log_Options);
         }
 
         public static void getWarnLog(string message)
@@ -120,12 +120,12 @@ namespace DotNetPrinting
 
             object[] comObject_GetLogger_Options = { MethodBase.GetCurrentMethod().DeclaringType };
 
-            object DebugMethodInfoobj = _method.Invoke(_method, comObject_GetLogger_Options);
+            object logger = _method.Invoke(_method, comObject_GetLogger_Options);
 
-            MethodInfo DebugMethodInfo = Type_log4net_ILog.GetMethod("Warn", new Type[] { typeof(object) });
+            MethodInfo logMethod = Type_log4net_ILog.GetMethod("Warn", new Type[] { typeof(object) });
 
             object[] comObject_log_Options = { message };
-            DebugMethodInfo.Invoke(DebugMethodInfoobj, comObject_log_Options);
+            logMethod.Invoke(logger, comObject_log_Options);
         }
 
         public static void getErrorLog(string message)
@@ -134,12 +134,12 @@ namespace DotNetPrinting
 
             object[] comObject_GetLogger_Options = { MethodBase.GetCurrentMethod().DeclaringType };
 
-            object DebugMethodInfoobj = _method.Invoke(_method, comObject_GetLogger_Options);
+            object logger = _method.Invoke(_method, comObject_GetLogger_Options);
 
-            MethodInfo DebugMethodInfo = Type_log4net_ILog.GetMethod("Error", new Type[] { typeof(object) });
+            MethodInfo logMethod = Type_log4net_ILog.GetMethod("Error", new Type[] { typeof(object) });
 
             object[] comObject_log_Options = { message };
-            DebugMethodInfo.Invoke(DebugMethodInfoobj, comObject_log_Options);
+            logMethod.Invoke(logger, comObject_log_Options);
         }
 
         public static void getFatalLog(string message)
@@ -148,12 +148,12 @@ namespace DotNetPrinting
 
             object[] comObject_GetLogger_Options = { MethodBase.GetCurrentMethod().DeclaringType };
 
-            object DebugMethodInfoobj = _method.Invoke(_method, comObject_GetLogger_Options);
+            object logger = _method.Invoke(_method, comObject_GetLogger_Options);
 
-            MethodInfo DebugMethodInfo = Type_log4net_ILog.GetMethod("Fatal", new Type[] { typeof(object) });
+            MethodInfo logMethod = Type_log4net_ILog.GetMethod("Fatal", new Type[] { typeof(object) });
 
             object[] comObject_log_Options = { message };
-            DebugMethodInfo.Invoke(DebugMethodInfoobj, comObject_log_Options);
+            logMethod.Invoke(logger, comObject_log_Options);
         }
 
         public static string external_printAttachment(string printerName, string ipAddress, string imageName, short numberOfCopies, bool color, bool isFirstPage, string image)
